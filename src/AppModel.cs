@@ -70,7 +70,7 @@ public sealed partial class AppModel
                   ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
         var airTraffic = Path.Combine(cpw, "Apple", "Mobile Device Support", "AirTrafficHost.dll");
         bool service;
-        using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+        using (var key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(
             @"SYSTEM\CurrentControlSet\Services\Apple Mobile Device Service"))
             service = key != null;
 
@@ -78,7 +78,8 @@ public sealed partial class AppModel
             PrerequisiteMessage = "Не найден движок CarrierSIM (engine\\carrier-engine.exe). "
                                 + "Переустановите приложение.";
         else if ((!File.Exists(airTraffic) || !service) && !IpccRunner.Exists)
-            PrerequisiteMessage = "";
+            PrerequisiteMessage = "Не найдены компоненты Apple (служба Apple Mobile Device). "
+                                + "Установите «Устройства Apple» или iTunes и проверьте снова.";
         else
         {
             if (Screen == Screen.Prerequisites) Screen = Screen.Waiting;   // идёт опрос

@@ -39,6 +39,18 @@ public static class Telemetry
     internal static void Add(object record) =>
         AppData.AppendCapped(QueuePath, JsonSerializer.Serialize(record), 1 << 20);
 
+    /// <summary>The server's JSON object at this path; null with no server set or on any failure.</summary>
+    internal static async Task<JsonElement?> GetAsync(string path)
+    {
+        if (Server is not { } server) return null;
+        try
+        {
+            using var doc = JsonDocument.Parse(await Http.GetStringAsync(server + path));
+            return doc.RootElement.ValueKind == JsonValueKind.Object ? doc.RootElement.Clone() : null;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException) { return null; }
+    }
+
     /// <summary>
     /// Sends the queue and removes what the server accepted. Flushes run one at a time, so a record
     /// is never sent twice; on a network error the queue stays for the next flush.

@@ -27,9 +27,9 @@ sealed class Stands : IDisposable
         Environment.SetEnvironmentVariable("CARRIERSIM_ENGINE", Path.Combine(Stubs, "carrier-engine"));
         Environment.SetEnvironmentVariable("CARRIERSIM_IPCC", Path.Combine(Stubs, "ipcc-worker"));
         Environment.SetEnvironmentVariable("CARRIERSIM_SERVER", null);
-        foreach (var udid in usb.DefaultIfEmpty(Russian)) Edit(udid, p => p["connection"] = "USB");
-        foreach (var udid in Phones().Select(p => p.Key).Except(usb.DefaultIfEmpty(Russian)))
-            Edit(udid, p => p["connection"] = "Network");
+        var phones = Phones();
+        foreach (var (udid, phone) in phones) phone!["connection"] = usb.DefaultIfEmpty(Russian).Contains(udid) ? "USB" : "Network";
+        Write(phones);
         if (usbmux) StartUsbmux();
         if (serverVersion is not null)
         {
@@ -84,9 +84,14 @@ sealed class Stands : IDisposable
     /// <summary>Changes one phone as the user or the phone would; written whole, as the stand-ins write.</summary>
     public void Edit(string udid, Action<JsonObject> change)
     {
-        var all = Phones();
-        change(all[udid]!.AsObject());
-        File.WriteAllText(phonesFile + ".edit", all.ToJsonString());
+        var phones = Phones();
+        change(phones[udid]!.AsObject());
+        Write(phones);
+    }
+
+    void Write(JsonObject phones)
+    {
+        File.WriteAllText(phonesFile + ".edit", phones.ToJsonString());
         File.Move(phonesFile + ".edit", phonesFile, overwrite: true);
     }
 

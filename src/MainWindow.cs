@@ -198,15 +198,19 @@ public sealed class MainWindow : Window
 
     void RenderJournal()
     {
-        var entries = RunLog.Entries;
-        if (entries.Count == 0) return;
-        var list = new StackPanel { Spacing = 6 };
-        foreach (var e in entries.Take(50))
-            list.Children.Add(Line($"{e.Time} · {e.Device}, iOS {e.Ios}, {e.Region} · {(e.Ok ? "✓" : "✗")} {e.Note}"
-                                   + (e.Slots.Length > 0 ? "\n" + e.Slots : "")));
-        var journal = new Expander { Header = "Журнал", Content = list, IsExpanded = journalOpen,
+        var journal = new Expander { Header = "Журнал", IsExpanded = journalOpen,
                                      HorizontalAlignment = HorizontalAlignment.Stretch };
-        journal.Expanding += (_, _) => journalOpen = true;
+        // The journal file is read only while the journal is open, not on every redraw.
+        if (journalOpen)
+        {
+            var list = new StackPanel { Spacing = 6 };
+            foreach (var e in RunLog.Entries.Take(50))
+                list.Children.Add(Line($"{e.Time} · {e.Device}, iOS {e.Ios}, {e.Region} · {(e.Ok ? "✓" : "✗")} {e.Note}"
+                                       + (e.Slots.Length > 0 ? "\n" + e.Slots : "")));
+            if (list.Children.Count == 0) list.Children.Add(Line("Записей пока нет."));
+            journal.Content = list;
+        }
+        journal.Expanding += (_, _) => { journalOpen = true; QueueRender(); };
         journal.Collapsed += (_, _) => journalOpen = false;
         Add(journal);
     }

@@ -61,18 +61,19 @@ public static class Telemetry
         await Flushing.WaitAsync();
         try
         {
+            var queue = QueuePath;
             string[] sent;
             lock (AppData.Gate)
-                sent = File.Exists(QueuePath) ? File.ReadAllLines(QueuePath).Where(l => l.Length > 0).ToArray() : [];
+                sent = File.Exists(queue) ? File.ReadAllLines(queue).Where(l => l.Length > 0).ToArray() : [];
             if (sent.Length == 0) return;
             using var body = new StringContent("[" + string.Join(",", sent) + "]", Encoding.UTF8, "application/json");
             using var response = await Http.PostAsync(server + "/telemetry", body);
             if (!response.IsSuccessStatusCode) return;
             lock (AppData.Gate)
             {
-                var rest = File.ReadAllLines(QueuePath).ToList();
+                var rest = File.ReadAllLines(queue).ToList();
                 foreach (var line in sent) rest.Remove(line);
-                File.WriteAllText(QueuePath, string.Concat(rest.Select(l => l + "\n")));
+                File.WriteAllText(queue, string.Concat(rest.Select(l => l + "\n")));
             }
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException) { }

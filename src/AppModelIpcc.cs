@@ -93,8 +93,7 @@ public sealed partial class AppModel
         Notify();
         try
         {
-            var result = await IpccRunner.RunAsync(action, device.Udid,
-                IpccPolicy.Transaction(IpccState), action == "check");
+            var result = await IpccRunner.RunAsync(action, device.Udid, operation, action == "check");
             // The policy merges the command result into the stored state instead of replacing it.
             IpccState = IpccPolicy.AfterCommand(result, IpccState);
             var phase = result.Str("phase") ?? "";

@@ -128,6 +128,13 @@ public class JobTests
     public async Task IpccMovesToVodafoneAndBack()
     {
         using var stands = new Stands(usb: [NewFirmware]);
+        // The worker's command lines are logged, so the first apply can be seen to carry its operation id.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var worker = Path.Combine(folder, "ipcc-worker");
+        File.WriteAllText(worker, $"#!/bin/sh\necho \"$*\" >> '{folder}/calls'\n" +
+            $"exec '{Environment.GetEnvironmentVariable("CARRIERSIM_IPCC")}' \"$@\"\n");
+        File.SetUnixFileMode(worker, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("CARRIERSIM_IPCC", worker);
         var model = await ReadyModel(stands);
         Assert.True(model.UseIpcc);
         Assert.False(model.ApplyEnabled);
@@ -141,6 +148,7 @@ public class JobTests
             Assert.Contains(message, model.IpccMessage);
         }
         Assert.Equal("com.apple.Vodafone_hu.bundle", stands.Current(NewFirmware, 0));
+        Assert.Contains("--transaction", File.ReadLines(Path.Combine(folder, "calls")).First(l => l.StartsWith("apply")));
 
         Assert.False(model.IpccActionEnabled);
         model.SetProfile("kOne", "");

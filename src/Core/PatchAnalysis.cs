@@ -73,10 +73,9 @@ public static class PatchAnalysis
             return basic;
         // The bands are kept only when both sides have 5G. Otherwise the list is emptied so no
         // bands show next to FiveG=false.
-        var bc = basic with { VoWiFi = basic.VoWiFi && carrier.VoWiFi, FiveG = basic.FiveG && carrier.FiveG,
-                              Evs = basic.Evs && carrier.Evs,
-                              NrBands = !basic.FiveG || !carrier.FiveG ? Array.Empty<string>() : basic.NrBands };
-        return bc;
+        return basic with { VoWiFi = basic.VoWiFi && carrier.VoWiFi, FiveG = basic.FiveG && carrier.FiveG,
+                            Evs = basic.Evs && carrier.Evs,
+                            NrBands = !basic.FiveG || !carrier.FiveG ? Array.Empty<string>() : basic.NrBands };
     }
 
     // Патч ничего не добавит: устройство неприменимо, SIM нет или ни одной SIM

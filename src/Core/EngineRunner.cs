@@ -6,8 +6,6 @@ using System.Text.Json;
 
 public static class EngineRunner
 {
-    const string Prefix = "CARRIER_SWAP_JSON:";
-
     /// <summary>
     /// A non-empty CARRIERSIM_ENGINE overrides the bundled engine path; an empty value falls back
     /// to the default.
@@ -73,7 +71,7 @@ public static class EngineRunner
             }
             // Prefixed lines that failed to parse are counted as malformed, not forwarded as text;
             // blank lines are dropped.
-            if (line.Length > 0 && !line.StartsWith(Prefix, StringComparison.Ordinal)) onText?.Invoke(line);
+            if (line.Length > 0 && !line.StartsWith(EngineOutputCapture.Prefix, StringComparison.Ordinal)) onText?.Invoke(line);
         }
         await proc.WaitForExitAsync();
         var result = capture.Events.LastOrDefault(e => e.Str("event") == "result");
